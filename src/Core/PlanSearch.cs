@@ -171,8 +171,8 @@ namespace LeMatrix.Core
                 if (s.RequireWithinOriginal) { stats.RejOutside++; stats.OutsideButOtherwiseValid++; return null; }
             }
 
-            // Clean when every used door is kept, Micro when some are dropped.
-            plan.Mode = plan.Drop.Count == 0 ? SwapMode.Clean : SwapMode.Micro;
+            // SameLinks when every used door is kept, FewerLinks when some are dropped.
+            plan.Mode = plan.Drop.Count == 0 ? SwapMode.SameLinks : SwapMode.FewerLinks;
             return plan;
         }
     }

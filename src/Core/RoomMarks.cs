@@ -46,7 +46,7 @@ namespace LeMatrix.Core
         /// </summary>
         private static readonly int[] EdgeB = { 1, 3, 5, 7, 2, 3, 6, 7, 4, 5, 6, 7 };
 
-        /// <summary>"#60 Micro -> Half-Wall Back" or "#60 Micro -> ?"; SealOnly plans show no target.</summary>
+        /// <summary>"#60 FewerLinks -> Half-Wall Back" or "#60 FewerLinks -> ?"; SealOnly plans show no target.</summary>
         public static string Head(int id, SwapMode mode, string target)
         {
             // A SealOnly plan places nothing, so the target is ignored.

@@ -25,16 +25,6 @@ namespace LeMatrix.Core {
     public bool CanSealSelf;
   }
 
-  /// <summary>How a room is swapped.</summary>
-  public enum SwapMode {
-    KeepDoors,
-    ClosedDoors,
-    /// <summary>
-    /// Picker gives SealOnly plans no different-prefab bonus, whatever OwnPrefab says.
-    /// </summary>
-    SealOnly,
-  }
-
   public sealed class SwapPlan {
     public SwapMode Mode;
     public int Tile;
