@@ -89,7 +89,7 @@ namespace LeMatrix
             foreach (var s in surfaces) {
                 if (s == null || s.navMeshData == null) continue;
                 try {
-                    if (mode == NavmeshMode.Region) Running.Add(s.UpdateNavMesh(s.navMeshData)); // ignores the bounds
+                    if (mode == NavmeshMode.Surface) Running.Add(s.UpdateNavMesh(s.navMeshData)); // ignores the bounds
                     else Running.Add(LocalUpdate(s, _bounds));
                 }
                 catch (Exception e) { L.Warn("Navmesh update failed on one surface: " + e.Message); }

@@ -229,7 +229,7 @@ internal static class RoomView
             // Candidates only where planning actually happens.
             var mode = Plugin.Mode.Value;
             bool wantCands = Plugin.ShowCandidates.Value
-                             && (mode == RunMode.Active || mode == RunMode.DryRun)
+                             && (mode == RunMode.Survey || mode == RunMode.DryRun)
                              && Cands.Count > 0;
             // Only a change in visibility forces a rebuild.
             if (wantCands != CandsVisible) { CandsVisible = wantCands; _dirty = true; }
