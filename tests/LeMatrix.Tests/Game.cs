@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using HarmonyLib;
 using LeMatrix.Example;
 using UnityEngine;
@@ -41,5 +43,26 @@ namespace LeMatrix.Tests
             Frames.Step(0.02f);
             return w;
         }
+
+        /// <summary>Runs frames until done, at most max seconds, and asserts it came.</summary>
+        internal static void RunUntil(Func<bool> done, float max = 30f)
+        {
+            for (float t = 0; t < max && !done(); t += 0.02f) Frames.Step(0.02f);
+            Assert.True(done(), "timed out; log:\n" + Log);
+        }
+
+        /// <summary>A forced event, run until every room of it is changed.</summary>
+        internal static List<Rec> Changed(int rooms = 2)
+        {
+            Assert.True(Api.Trigger(rooms), Log);
+            RunUntil(() => Director.Recs.Count > 0 && Director.Recs.All(r => r.IsCommitted));
+            return Director.Recs.ToList();
+        }
+
+        internal static bool AllBack(World w) =>
+            w.Dungeon.AllTiles.All(t => t.gameObject.activeSelf) && UnityEngine.Object.FindObjectsOfType<DunGen.Tile>().Length == w.Dungeon.AllTiles.Count
+            && Blockers() == 0;
+
+        internal static int Blockers() => UnityEngine.Object.FindObjectsOfType<Transform>().Count(t => t.name == "WallBlocker(Clone)");
     }
 }
