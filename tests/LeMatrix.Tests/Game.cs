@@ -45,9 +45,13 @@ namespace LeMatrix.Tests
         }
 
         /// <summary>Runs frames until done, at most max seconds, and asserts it came.</summary>
-        internal static void RunUntil(Func<bool> done, float max = 30f)
+        internal static void RunUntil(Func<bool> done, float max = 30f, bool realTime = false)
         {
-            for (float t = 0; t < max && !done(); t += 0.02f) Frames.Step(0.02f);
+            for (float t = 0; t < max && !done(); t += 0.02f)
+            {
+                Frames.Step(0.02f);
+                if (realTime) System.Threading.Thread.Sleep(20);
+            }
             Assert.True(done(), "timed out; log:\n" + Log);
         }
 
