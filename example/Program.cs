@@ -33,7 +33,13 @@ namespace LeMatrix.Example
                 else if (args[i] == "--port" && i + 1 < args.Length && int.TryParse(args[++i], out int p)) port = p;
                 else { Console.WriteLine("usage: dotnet run --project example [-- [--client] [--seed N] [--port N]]"); return 2; }
             }
-            var world = World.Start(seed, client, port);
+            World world;
+            try { world = World.Start(seed, client, port); }
+            catch (System.Net.Sockets.SocketException e)
+            {
+                Console.WriteLine((client ? "No host to join" : "Can't listen") + " on port " + port + " of this machine: " + e.Message);
+                return 1;
+            }
             world.Generate();
             Console.WriteLine((client ? "Client" : "Host") + " ready: interior of " + world.Dungeon.AllTiles.Count + " rooms from seed " + seed + ". " + Usage);
 

@@ -144,6 +144,9 @@ namespace LeMatrix.Tests
             Assert.Contains("inverse teleporter pressed", Game.Log);
             Frames.Step(0.02f);
             Assert.True(Game.AllBack(w));
+            w.Round.ShipHasLeft();
+            Assert.True(Director.Today.Ended);
+            Assert.False(Api.Trigger(1));
         }
     }
 }

@@ -12,12 +12,13 @@ namespace LeMatrix.Tests
     sealed class Client : IDisposable
     {
         readonly Process _p;
+        readonly string _dir;
         readonly StringBuilder _out = new StringBuilder();
 
         public Client(int port, int seed)
         {
-            var dir = Directory.CreateTempSubdirectory("lematrix-client").FullName;
-            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true };
+            _dir = Directory.CreateTempSubdirectory("lematrix-client").FullName;
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = _dir, RedirectStandardInput = true, RedirectStandardOutput = true };
             foreach (var a in new[] { typeof(Example.Program).Assembly.Location, "--client", "--port", port.ToString(), "--seed", seed.ToString() })
                 start.ArgumentList.Add(a);
             _p = Process.Start(start);
@@ -41,6 +42,7 @@ namespace LeMatrix.Tests
         {
             try { Send("quit"); } catch (IOException) { }
             if (!_p.WaitForExit(5000)) _p.Kill();
+            Directory.Delete(_dir, true);
         }
     }
 

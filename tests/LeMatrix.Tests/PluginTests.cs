@@ -1,4 +1,7 @@
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
@@ -18,8 +21,12 @@ namespace LeMatrix.Tests
             Assert.Equal(Plugin.DefaultAllowedComponents, Plugin.AllowedComponents.Value);
             Assert.Equal(5, Plugin.MaxRooms.Value);
             string file = File.ReadAllText(Game.ConfigPath);
-            foreach (var line in new[] { "[General]", "Mode = Live", "DayChancePercent = 4", "ExitWeights = " + Plugin.NewExitWeights, "[Navmesh]", "[Integration]", "ShowInPerfWatcher = False" })
-                Assert.Contains(line, file);
+            var entries = typeof(Plugin).GetFields(BindingFlags.Static | BindingFlags.NonPublic)
+                .Select(f => f.GetValue(null)).OfType<ConfigEntryBase>().ToList();
+            Assert.Equal(42, entries.Count);
+            foreach (var e in entries) Assert.Contains("[" + e.Section + "]", file);
+            foreach (var e in entries) Assert.Contains("\n" + e.Key + " = ", file);
+            Assert.Contains("ExitWeights = " + Plugin.NewExitWeights, file);
             Assert.Contains("ExitWeights was the old default", Game.Log);
             Assert.NotNull(Director.Runner);
             Assert.NotNull(Harmony.GetPatchInfo(AccessTools.Method(typeof(StartOfRound), "ShipLeave")));

@@ -38,8 +38,13 @@ namespace LeMatrix.Tests
             Assert.Equal(RoomView.Green.g, green.Color.g);
             Assert.InRange(green.Color.a, 0.7f, 0.9f);
 
-            Game.Landed("[General]\nMode = DryRun\n[Debug]\nShowRooms = true\n");
+            // PerfWatcher's Day Info panel turns the view on too.
+            Game.Landed("[General]\nMode = DryRun\n");
+            Frames.Run(0.5f);
+            Assert.False(RoomView.On);
+            PerfWatcher.Runner.I.Day.Open = true;
             Frames.Run(3.5f);
+            Assert.True(RoomView.On);
             Assert.True(RoomView.CandsVisible);
             Assert.NotEmpty(RoomView.Cands);
         }
