@@ -28,7 +28,7 @@ namespace UnityEngine
         public static bool operator ==(Object a, Object b) => IsNull(a) ? IsNull(b) : !IsNull(b) && ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => !IsNull(o);
-        public override bool Equals(object o) => o is Object u ? this == u : o == null && IsNull(this);
+        public override bool Equals(object o) => ReferenceEquals(this, o) || o == null && IsNull(this);
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
@@ -102,8 +102,8 @@ namespace UnityEngine
             foreach (var f in Fields(from.GetType())) f.SetValue(to, CopyValue(f.GetValue(from), map));
         }
 
-        /// <summary>References into the copied hierarchy point at the copy; lists, arrays and
-        /// [Serializable] values are copied by value; everything else is kept.</summary>
+        /// <summary>References into the copied hierarchy point at the copy; lists, arrays, structs
+        /// and [Serializable] classes of the game's own are copied by value; everything else is kept.</summary>
         static object CopyValue(object v, Dictionary<Object, Object> map)
         {
             if (v == null) return null;
@@ -122,7 +122,7 @@ namespace UnityEngine
                 foreach (var e in (IList)v) l.Add(CopyValue(e, map));
                 return l;
             }
-            if (t.IsValueType || t.IsSerializable && !typeof(Delegate).IsAssignableFrom(t))
+            if (t.IsValueType || t.IsSerializable && t.Assembly != typeof(object).Assembly && !typeof(Delegate).IsAssignableFrom(t))
             {
                 var n = t.IsValueType ? v : Activator.CreateInstance(t, true);
                 foreach (var f in Fields(t)) f.SetValue(n, CopyValue(f.GetValue(v), map));

@@ -36,8 +36,8 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        readonly Dictionary<string, bool> _bools = new Dictionary<string, bool>();
-        readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
+        [NonSerialized] readonly Dictionary<string, bool> _bools = new Dictionary<string, bool>();
+        [NonSerialized] readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
         public void SetBool(string name, bool v) => _bools[name] = v;
         public bool GetBool(string name) => _bools.TryGetValue(name, out var v) && v;
         public void SetFloat(string name, float v) => _floats[name] = v;
