@@ -69,10 +69,14 @@ namespace LeMatrix.Tests
                 Assert.Contains(light, w.Manager.allPoweredLightsAnimators);
                 var item = new GameObject("Item").AddComponent<GrabbableObject>();
                 item.transform.position = w.Centre(recs[0].Pick.Tile) + new Vector3(1, 2, 1);
+                var enemy = new GameObject("Enemy").AddComponent<EnemyAI>();
+                enemy.agent = enemy.gameObject.AddComponent<UnityEngine.AI.NavMeshAgent>();
+                enemy.transform.position = w.Centre(recs[0].Pick.Tile) + new Vector3(-1, 2, 1);
                 Assert.True(Api.RestoreImmediately());
                 Frames.Run(1f);
                 Assert.Equal(w.Centre(recs[0].Pick.Tile).y, item.transform.position.y, 3);
                 Assert.True(item.hasHitGround);
+                Assert.Equal(w.Centre(recs[0].Pick.Tile).y, enemy.transform.position.y, 3);
                 Assert.DoesNotContain(light, w.Manager.allPoweredLightsAnimators);
                 Assert.Equal(20, w.Manager.allPoweredLightsAnimators.Count);
             }
