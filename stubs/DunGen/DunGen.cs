@@ -94,7 +94,6 @@ namespace DunGen
     public class GameObjectChance
     {
         public GameObject Value;
-        public float MainPathWeight = 1f, BranchPathWeight = 1f;
     }
 
     [Serializable]
@@ -141,10 +140,7 @@ namespace DunGen
         }
     }
 
-    public class GlobalProp : MonoBehaviour
-    {
-        public int PropGroupID;
-    }
+    public class GlobalProp : MonoBehaviour { }
 
     public class DungeonGenerator
     {

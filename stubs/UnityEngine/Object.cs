@@ -282,8 +282,6 @@ namespace UnityEngine
             if (routine.MoveNext()) Frames.coroutines.Add(c);
             return c;
         }
-
-        public void StopAllCoroutines() => Frames.coroutines.RemoveAll(c => c.owner == this);
     }
 
     /// <summary>
@@ -381,8 +379,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object m) => Console.WriteLine(m);
-        public static void LogWarning(object m) => Console.WriteLine(m);
         public static void LogException(Exception e) => Console.Error.WriteLine(e);
     }
 }
