@@ -23,7 +23,7 @@ namespace UnityEngine
 
     public class GUIStyleState
     {
-        public Color textColor = Color.black;
+        public Color textColor = new Color(0, 0, 0, 1);
     }
 
     public class GUIStyle

@@ -94,7 +94,7 @@ namespace UnityEngine
         {
             for (; t != null && t != typeof(Object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsNotSerialized && !f.IsLiteral) yield return f;
+                    if (!f.IsLiteral && !f.IsDefined(typeof(NonSerializedAttribute), false)) yield return f;
         }
 
         static void CopyFields(object from, object to, Dictionary<Object, Object> map)
@@ -122,7 +122,7 @@ namespace UnityEngine
                 foreach (var e in (IList)v) l.Add(CopyValue(e, map));
                 return l;
             }
-            if (t.IsValueType || t.IsSerializable && t.Assembly != typeof(object).Assembly && !typeof(Delegate).IsAssignableFrom(t))
+            if (t.IsValueType || t.IsDefined(typeof(SerializableAttribute), false) && t.Assembly != typeof(object).Assembly && !typeof(Delegate).IsAssignableFrom(t))
             {
                 var n = t.IsValueType ? v : Activator.CreateInstance(t, true);
                 foreach (var f in Fields(t)) f.SetValue(n, CopyValue(f.GetValue(v), map));

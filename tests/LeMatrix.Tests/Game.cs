@@ -65,8 +65,9 @@ namespace LeMatrix.Tests
 
         internal static bool AllBack(World w) =>
             w.Dungeon.AllTiles.All(t => t.gameObject.activeSelf) && UnityEngine.Object.FindObjectsOfType<DunGen.Tile>().Length == w.Dungeon.AllTiles.Count
-            && Blockers() == 0;
+            && Blockers(w) == 0;
 
-        internal static int Blockers() => UnityEngine.Object.FindObjectsOfType<Transform>().Count(t => t.name == "WallBlocker(Clone)");
+        /// <summary>Seal blockers anywhere in the dungeon, hidden ones included.</summary>
+        internal static int Blockers(World w) => w.Dungeon.GetComponentsInChildren<Transform>(true).Count(t => t.name == "WallBlocker(Clone)");
     }
 }

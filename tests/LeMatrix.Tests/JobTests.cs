@@ -50,7 +50,7 @@ namespace LeMatrix.Tests
                 Assert.Equal(0, Vector3.Distance(l.Repl.transform.localPosition, Conv.U(r.Plan.Pos)), 3);
                 Assert.Equal(0, Yaw.Diff(l.Repl.transform.localRotation.eulerAngles.y, r.Plan.Yaw), 2);
             }
-            Assert.Equal(recs.Sum(r => r.Msg.Seals.Count), Game.Blockers());
+            Assert.Equal(recs.Sum(r => r.Msg.Seals.Count), Game.Blockers(w));
             Game.RunUntil(() => Director.Recs.Count == 0, 60f);
             Frames.Step(0.02f);
             Assert.True(Game.AllBack(w));

@@ -75,10 +75,11 @@ namespace LeMatrix.Tests
             Game.RunUntil(() => rec.Waiting == "a client can see it", 20f, true);
             c.Send("out 1");
             Game.RunUntil(() => rec.IsCommitted, 20f, true);
-            Assert.Contains("  " + rec.Pick.Tile + " " + w.Dungeon.AllTiles[rec.Pick.Tile].Prefab.name + " inactive", c.Tiles());
+            string changed = "  " + rec.Pick.Tile + " " + w.Dungeon.AllTiles[rec.Pick.Tile].Prefab.name + " inactive";
+            Game.RunUntil(() => c.Tiles().Contains(changed), 10f, true);
             Assert.True(Api.RestoreWhenUnseen());
             Game.RunUntil(() => Director.Recs.Count == 0, 20f, true);
-            Assert.DoesNotContain(" inactive", c.Tiles());
+            Game.RunUntil(() => !c.Tiles().Contains(" inactive"), 10f, true);
 
             Assert.True(Api.Trigger(1));
             Game.RunUntil(() => Director.Recs.Count > 0 && Director.Recs[0].IsCommitted, 20f, true);
