@@ -283,7 +283,7 @@ namespace LeMatrix
             foreach (Rec r in Recs)
             {
                 r.AcksPending.RemoveWhere(id => !ids.Contains(id));
-                r.AnswersPending.RemoveWhere(id => !ids.Contains(id));
+                r.AnswersPending.RemoveWhere(id => id != ulong.MaxValue && !ids.Contains(id));
             }
         }
 
@@ -1208,9 +1208,9 @@ namespace LeMatrix
                     try { l.Commit(); }
                     catch (Exception e)
                     {
-                        // A failed commit is dropped from Local without Restore or Destroy. Only
-                        // the error goes to the host, whose Fail then sends RestoreNow for this
-                        // id.
+                        // A failed commit is put back here and dropped from Local, as RestoreNow
+                        // would. The error goes to the host, whose Fail then switches the day off.
+                        if (l.Committed) l.Restore(); else l.Destroy();
                         Local.Remove(id);
                         SendError(id, "commit failed: " + e.Message);
                     }

@@ -70,18 +70,15 @@ namespace LeMatrix
                 // One list is reused and cleared for each light, so entries from an earlier light
                 // are never registered twice.
                 t.gameObject.GetComponentsInChildren<Light>(true, mine);
-                bool registered = false;
                 foreach (var l in mine)
                 {
                     if (!l.CompareTag("IndirectLightSource"))
                     {
                         round.allPoweredLights.Add(l);
                         lights.Add(l);
-                        registered = true;
                         continue;
                     }
                     l.enabled = advanced;
-                    if (registered) break;
                 }
                 // The speed lies in [0.6, 1.4): a draw of 0.5 gives 0.6 + 0.4 = 1.0. A failing
                 // animator is skipped so the rest still register.

@@ -102,7 +102,7 @@ internal sealed partial class LocalSwap
                 while (!op.isDone && Time.realtimeSinceStartup < until) yield return null;
                 try
                 {
-                    if (!op.isDone) why = "async instantiate took too long";
+                    if (!op.isDone) { why = "async instantiate took too long"; op.Cancel(); }
                     else if (op.Result != null && op.Result.Length > 0) inst = op.Result[0];
                 }
                 catch (Exception e) { why = "async result: " + e.Message; }

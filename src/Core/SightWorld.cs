@@ -143,8 +143,10 @@ namespace LeMatrix.Core
                     if (other < 0 || other >= seen.Length) continue;
 
                     var n = V3.Cross(p.Right, p.Up).Normalized;
-                    // Eye close to the portal plane: pass through with the current frustum.
-                    if (System.Math.Abs(V3.Dot(eye - p.Center, n)) < 0.3)
+                    // Eye in the doorway itself (close to its plane and within its rectangle):
+                    // pass through with the current frustum.
+                    var d = eye - p.Center;
+                    if (System.Math.Abs(V3.Dot(d, n)) < 0.3 && System.Math.Abs(V3.Dot(d, p.Right)) <= p.HalfW && System.Math.Abs(V3.Dot(d, p.Up)) <= p.HalfH)
                     {
                         seen[other] = true;
                         stack.Push(new Step { Tile = other, FromPortal = pi, Depth = st.Depth + 1, Planes = st.Planes });

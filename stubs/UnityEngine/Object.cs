@@ -52,7 +52,7 @@ namespace UnityEngine
         {
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             var op = new AsyncInstantiateOperation<T>();
-            Frames.Later(() => { op.Result = new[] { Copy(original, parent, false) }; op.isDone = true; });
+            Frames.Later(() => { if (op.cancelled) return; op.Result = new[] { Copy(original, parent, false) }; op.isDone = true; });
             return op;
         }
 
@@ -153,6 +153,8 @@ namespace UnityEngine
     public class AsyncInstantiateOperation<T> : AsyncOperation
     {
         public T[] Result { get; internal set; }
+        internal bool cancelled;
+        public void Cancel() => cancelled = true;
     }
 
     public class ScriptableObject : Object

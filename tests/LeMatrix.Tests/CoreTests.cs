@@ -169,6 +169,17 @@ namespace LeMatrix.Tests
             seen = new bool[3];
             Assert.False(Sight.Seen(Corridor(0.5), eye, false, 10, seen, 1));
             Assert.Equal(new[] { true, true, true }, seen);
+
+            // An eye beside a wall does not see through a far doorway that lies in that wall's plane.
+            var w = new SightWorld
+            {
+                Tiles = new[] { new Box(new V3(0, 0, 0), new V3(10, 4, 10)), new Box(new V3(0, 0, 10), new V3(10, 4, 20)), new Box(new V3(10, 0, 10), new V3(20, 4, 20)) }
+            };
+            w.Portals.Add(SightWorld.MakePortal(0, 1, new V3(5, 0, 10), new V3(1, 0, 0), new V3(0, 1, 0), 2, 3, 0));
+            w.Portals.Add(SightWorld.MakePortal(1, 2, new V3(10, 0, 15), new V3(0, 0, 1), new V3(0, 1, 0), 2, 3, 0));
+            seen = new bool[3];
+            Assert.True(Sight.Seen(w, new V3(9.8, 1.6, 2), false, 10, seen));
+            Assert.Equal(new[] { true, true, false }, seen);
         }
 
         [Fact]
