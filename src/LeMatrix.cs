@@ -62,7 +62,7 @@ namespace LeMatrix
         /// </summary>
         internal const string Channel = "talvotor.lematrix";
 
-        private static Unity.Netcode.CustomMessagingManager _on;
+        private static Unity.Netcode.CustomMessagingManager _registeredWith;
 
         internal static bool IsHost
         {
@@ -92,14 +92,14 @@ namespace LeMatrix
             var m = Unity.Netcode.NetworkManager.Singleton;
             // With no live session the remembered manager is cleared, so the next session's
             // manager always counts as new and gets the handler.
-            if (m == null || !m.IsListening || m.CustomMessagingManager == null) { _on = null; return; }
+            if (m == null || !m.IsListening || m.CustomMessagingManager == null) { _registeredWith = null; return; }
             // The same manager already has the handler, so registering is skipped.
-            if (ReferenceEquals(_on, m.CustomMessagingManager)) return;
+            if (ReferenceEquals(_registeredWith, m.CustomMessagingManager)) return;
             // The manager is remembered before registering. If registering throws, the same
             // manager is not tried again, and registering is only retried once a new session
             // brings a new manager.
-            _on = m.CustomMessagingManager;
-            try { _on.RegisterNamedMessageHandler(Channel, Receive); }
+            _registeredWith = m.CustomMessagingManager;
+            try { _registeredWith.RegisterNamedMessageHandler(Channel, Receive); }
             catch (Exception e) { L.Warn("Couldn't register the LeMatrix message: " + e.Message); }
         }
 

@@ -60,7 +60,7 @@ internal sealed partial class LocalSwap
         Strip(inst);
         if (inst.GetComponentsInChildren<NetworkObject>(true).Length > 0) return "replacement has a network object";
 
-        Box placed = View.ToWorld(Yaw.PlaceBox(Conv.B(local), Conv.V(PrefabScale), Msg.Yaw, Conv.V(Pos)));
+        Box placed = View.ToWorld(Yaw.PlaceBox(Conv.B(local), Conv.V(_prefabScale), Msg.Yaw, Conv.V(Pos)));
         Bounds = Box.Union(View.Bounds[Msg.Tile], placed);
         return null;
     }

@@ -45,7 +45,7 @@ internal sealed partial class LocalSwap
     /// <summary>
     /// Stays one until Prepare reads the prefab's scale.
     /// </summary>
-    private Vector3 PrefabScale = Vector3.one;
+    private Vector3 _prefabScale = Vector3.one;
 
     public LocalSwap(PrepareMsg msg, DungeonView view) { Msg = msg; View = view; }
 
@@ -56,7 +56,7 @@ internal sealed partial class LocalSwap
     /// <summary>
     /// Call only after parenting to Root, because all three values are local.
     /// </summary>
-    private void Place(Transform t) { t.localPosition = Pos; t.localRotation = Rot; t.localScale = PrefabScale; }
+    private void Place(Transform t) { t.localPosition = Pos; t.localRotation = Rot; t.localScale = _prefabScale; }
 
     /// <summary>
     /// Everything that may fail before the dungeon is touched. On success the
@@ -82,7 +82,7 @@ internal sealed partial class LocalSwap
 
         GameObject inst = null, holder = null;
         // Place applies this scale, so the replacement keeps the prefab's own scale.
-        PrefabScale = prefab.transform.localScale;
+        _prefabScale = prefab.transform.localScale;
         try { holder = Holder.Get(View); }
         catch (Exception e) { why = "holder: " + e.Message; }
         // Keeps the exception message if there was one.

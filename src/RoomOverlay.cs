@@ -24,7 +24,7 @@ internal sealed class RoomOverlay : MonoBehaviour {
     private GUIStyle  _label;
     private GUIStyle  _list;
     private GUIStyle  _note;
-    private readonly GUIContent _c = new GUIContent();
+    private readonly GUIContent _content = new GUIContent();
     private string    _listFor;     private Vector2 _listSize;
     private string    _noteFor;     private Vector2 _noteSize;
     /// <summary>
@@ -154,10 +154,10 @@ internal sealed class RoomOverlay : MonoBehaviour {
         // partly at the edge.
         if (v.z <= 0.2f || v.x < -0.1f || v.x > 1.1f || v.y < -0.1f || v.y > 1.1f) return;
 
-        _c.text = e.Label;
+        _content.text = e.Label;
         // The cache compares string references, not contents, so it costs nothing per frame. A new
         // string with equal text is measured again, and a null SizeFor always forces a measure.
-        if ((object)e.SizeFor != (object)e.Label) { e.Size = _label.CalcSize(_c); e.SizeFor = e.Label; }
+        if ((object)e.SizeFor != (object)e.Label) { e.Size = _label.CalcSize(_content); e.SizeFor = e.Label; }
 
         float cx = v.x * Screen.width  - e.Size.x * 0.5f;
         // Viewport y grows upward and GUI y grows downward, hence 1 - v.y.
@@ -171,21 +171,21 @@ internal sealed class RoomOverlay : MonoBehaviour {
         GUI.color = old;
         // All labels share one style, so its colour is set before each draw.
         _label.normal.textColor = c;
-        GUI.Label(new Rect(cx, cy, e.Size.x, e.Size.y), _c, _label);
+        GUI.Label(new Rect(cx, cy, e.Size.x, e.Size.y), _content, _label);
     }
 
     private void DrawList()
     {
         string t = RoomView.StatusText;
         if (string.IsNullOrEmpty(t)) return;
-        _c.text = t;
-        if ((object)_listFor != (object)t) { _listSize = _list.CalcSize(_c); _listFor = t; }
+        _content.text = t;
+        if ((object)_listFor != (object)t) { _listSize = _list.CalcSize(_content); _listFor = t; }
         // Width is capped at 45% of the screen. With wordWrap off, longer lines are clipped.
         float w = Mathf.Min(_listSize.x, Screen.width * 0.45f), h = _listSize.y;
         const float x = 8f;
         float y = Screen.height * 0.30f;
         GUI.DrawTexture(new Rect(x, y, w + 12f, h + 8f), _bg);
-        GUI.Label(new Rect(x + 6f, y + 4f, w, h), _c, _list);
+        GUI.Label(new Rect(x + 6f, y + 4f, w, h), _content, _list);
     }
 
     private void DrawNote()
@@ -195,8 +195,8 @@ internal sealed class RoomOverlay : MonoBehaviour {
         if (string.IsNullOrEmpty(t) || alpha <= 0f) return;
         // Alpha is the seconds left, clamped to 1. With 0.5 s left the note draws at half opacity.
         alpha = Mathf.Clamp01(alpha);       // fades over the last second
-        _c.text = t;
-        if ((object)_noteFor != (object)t) { _noteSize = _note.CalcSize(_c); _noteFor = t; }
+        _content.text = t;
+        if ((object)_noteFor != (object)t) { _noteSize = _note.CalcSize(_content); _noteFor = t; }
         float w = Mathf.Min(_noteSize.x, Screen.width - 20f), h = _noteSize.y;
         float x = (Screen.width - w) * 0.5f;
         float y = Screen.height * 0.16f;
@@ -204,7 +204,7 @@ internal sealed class RoomOverlay : MonoBehaviour {
         GUI.color = new Color(1f, 1f, 1f, alpha);
         GUI.DrawTexture(new Rect(x - 10f, y - 4f, w + 20f, h + 8f), _bg);
         _note.normal.textColor = new Color(1f, 0.9f, 0.35f, 1f);
-        GUI.Label(new Rect(x, y, w, h), _c, _note);
+        GUI.Label(new Rect(x, y, w, h), _content, _note);
         GUI.color = old;
     }
 }

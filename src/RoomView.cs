@@ -258,7 +258,7 @@ internal static class RoomView
         {
             for (int i = 0; i < Entries.Count; i++) Entries[i].Seen = false;
             var recs = Director.Recs;
-            float num = UnityEngine.Time.time;
+            float now = UnityEngine.Time.time;
             for (int i = 0; i < recs.Count; i++)
             {
                 Rec rec = recs[i];
@@ -282,7 +282,7 @@ internal static class RoomView
                 if (!SameBox(e.Box, rec.Bounds)) { e.Box = rec.Bounds; e.Anchor = Conv.U(rec.Bounds.Center); _dirty = true; }
                 // A countdown only while Active; every other state shows 0.
                 int sec = rec.State == RecState.Active
-                    ? RoomMarks.Countdown(rec.RestoreAt, num) : 0;
+                    ? RoomMarks.Countdown(rec.RestoreAt, now) : 0;
                 // The label string is only rebuilt when one of its inputs changed, not ten times a
                 // second.
                 if (e.LastState != rec.State || e.LastKind != kind
@@ -300,7 +300,7 @@ internal static class RoomView
                 if (e.Seen) continue;
                 if (e.Kind == MarkKind.Active)
                 {
-                    e.Kind = MarkKind.Restored; e.RestoredAt = num; // corpse stays, mark flips
+                    e.Kind = MarkKind.Restored; e.RestoredAt = now; // corpse stays, mark flips
                     e.LastKind = MarkKind.Restored;
                     e.Label = RoomMarks.Label(e.Head, MarkKind.Restored, 0, null, e.DryRun);
                     _dirty = true;
@@ -310,7 +310,7 @@ internal static class RoomView
                     // Kept dirty for the whole fade, so the alpha is redrawn at each refresh until
                     // the entry is dropped after 10 seconds.
                     _dirty = true;
-                    if (num - e.RestoredAt >= RestoredMarkSeconds) { Entries.RemoveAt(i); ById.Remove(e.Id); }
+                    if (now - e.RestoredAt >= RestoredMarkSeconds) { Entries.RemoveAt(i); ById.Remove(e.Id); }
                 }
                 else { Entries.RemoveAt(i); ById.Remove(e.Id); _dirty = true; }
             }

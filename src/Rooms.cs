@@ -58,15 +58,15 @@ internal static class Rooms
                 NeighbourSocket = v.Sockets.Id(other.Socket),
                 NeighbourTile = v.IndexOf(other.Tile),
                 Edge = v.EdgeOf.TryGetValue(d, out int edge) ? edge : -1,
-                CanDrop = Keep(v, other, seals, rng),
-                CanSealSelf = Keep(v, d, seals, rng),
+                CanDrop = Sealable(v, other, seals, rng),
+                CanSealSelf = Sealable(v, d, seals, rng),
             });
         }
         return room;
     }
 
-    // The seal for a doorway, chosen once and kept for AddSeal.
-    private static bool Keep(DungeonView v, Doorway d, Dictionary<Doorway, SealSource> seals, System.Random? rng)
+    // Whether the doorway can be sealed. Its seal is chosen once and kept for AddSeal.
+    private static bool Sealable(DungeonView v, Doorway d, Dictionary<Doorway, SealSource> seals, System.Random? rng)
     {
         if (seals.TryGetValue(d, out var kept) && kept != null) return true;
         SealSource? s = v.SealFor(d, rng);

@@ -59,9 +59,9 @@ namespace LeMatrix
             var cam = start.mapScreen.mapCamera;
             // The view is orthographic, so orthographicSize is the half height of the picture.
             double half = cam.orthographicSize * Math.Max(1, cam.aspect) * 1.5 + 2;
-            var p0 = cam.transform.position;
-            minX = p0.x - half; maxX = p0.x + half;
-            minZ = p0.z - half; maxZ = p0.z + half;
+            var centre = cam.transform.position;
+            minX = centre.x - half; maxX = centre.x + half;
+            minZ = centre.z - half; maxZ = centre.z + half;
             return true;
         }
 
@@ -150,25 +150,25 @@ namespace LeMatrix
         {
             var start = StartOfRound.Instance;
             if (start == null || v == null) return false;
-            var p0 = start.localPlayerController;
+            var me = start.localPlayerController;
             var room = new Core.Box(
                 new Core.V3(q.MinX, q.MinY, q.MinZ), new Core.V3(q.MaxX, q.MaxY, q.MaxZ));
             var eyes = new List<Vector3>();
-            if (p0 != null) {
+            if (me != null) {
                 // A dead local player sees through the spectate camera instead.
-                if (!p0.isPlayerDead && p0.gameplayCamera != null)
-                    eyes.Add(p0.gameplayCamera.transform.position);
+                if (!me.isPlayerDead && me.gameplayCamera != null)
+                    eyes.Add(me.gameplayCamera.transform.position);
                 else if (start.spectateCamera != null)
                     eyes.Add(start.spectateCamera.transform.position);
                 // Only a living local player blocks by being inside; a dead one blocks only by
                 // sight.
-                if (Alive(p0) && room.Expanded(0.25).Contains(Conv.V(p0.transform.position)))
+                if (Alive(me) && room.Expanded(0.25).Contains(Conv.V(me.transform.position)))
                     return false;
             }
             AddCameras(eyes, Overall(v).Expanded(5));
             // The radar counts only while the local player is alive in the ship. That already
             // covers the living-in-ship rule, so Seen is not asked to check it again.
-            bool shipRoom = p0 != null && Alive(p0) && p0.isInHangarShipRoom;
+            bool shipRoom = me != null && Alive(me) && me.isInHangarShipRoom;
             bool[] seen = Seen(v, eyes, q.Adjacent, q.Margin, q.Radar && shipRoom, false);
             foreach (int i in RoomTiles(v, tile, room)) {
                 // Indices outside the seen array are skipped.

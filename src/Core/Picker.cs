@@ -234,7 +234,7 @@ namespace LeMatrix.Core {
 
       var valid = new List<Cand>();
       foreach (var c in cand) {
-        bool kindaClosest = false;
+        bool anyDeadEnd = false;
         foreach (var p in w.PlansFor(c.Tile) ?? new List<SwapPlan>()) {
           double we = ModeWeight(s, p.Mode); if (we <= 0) continue;
           if (p.RemovedEdges.Any(singleEdges.Contains)) continue;       // would seal a protected route
@@ -251,10 +251,10 @@ namespace LeMatrix.Core {
                          * ((p.Mode != SwapMode.SealOnly && !p.OwnPrefab) ? Math.Max(1.0, s.DifferentPrefabBonus) : 1.0);
           c.Plans.Add(p); c.PlanWeights.Add(pw);
           // The room gets the cut bonus if any one of its plans makes a dead end.
-          kindaClosest |= de;
+          anyDeadEnd |= de;
         }
         if (c.Plans.Count == 0) continue;
-        if (kindaClosest) c.Weight *= Math.Max(1.0, s.CutClosestBonus);
+        if (anyDeadEnd) c.Weight *= Math.Max(1.0, s.CutClosestBonus);
         if (c.NextToExit) c.Weight *= Math.Max(1.0, s.ExitNeighbourBonus);
         valid.Add(c);
       }

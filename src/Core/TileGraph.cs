@@ -151,19 +151,19 @@ namespace LeMatrix.Core
             // Tiles run from "from" to "to", and the edges run in the same order, one entry
             // shorter. When from == to, the path is [from] with no edges.
             var path = new List<int>();
-            var tiles = new List<int>();
+            var edges = new List<int>();
             int cur = to;
             path.Add(cur);
             while (cur != from)
             {
                 int e = prev[cur];
-                tiles.Add(e);
+                edges.Add(e);
                 cur = Other(e, cur);
                 path.Add(cur);
             }
             path.Reverse();
-            tiles.Reverse();
-            pathEdges = tiles;
+            edges.Reverse();
+            pathEdges = edges;
             return path;
         }
 
