@@ -213,7 +213,7 @@ namespace LeMatrix
             if (!_announced)
             {
                 _announced = true;
-                L.Info("LeMatrix 1.0.5 active on the host: mode " + Plugin.Mode.Value + (Plugin.Enabled.Value ? "" : " (disabled)")
+                L.Info("LeMatrix " + Plugin.Version + " active on the host: mode " + Plugin.Mode.Value + (Plugin.Enabled.Value ? "" : " (disabled)")
                        + ", day chance " + Plugin.DayChancePercent.Value + "%"
                        + ", rooms " + Plugin.MinRooms.Value + "-" + Plugin.MaxRooms.Value
                        + ", navmesh " + Plugin.Navmesh.Value + ".");
@@ -234,7 +234,7 @@ namespace LeMatrix
             int n;
             uint h = View.Fingerprint(out n);
             ByteWriter w = Net.Msg(Op.DayReport);
-            w.Str("1.0.5"); w.I32(1); w.I32(DayKey); w.I32(n); w.U32(h); w.Bool(Plugin.Enabled.Value);
+            w.Str(Plugin.Version); w.I32(Plugin.Protocol); w.I32(DayKey); w.I32(n); w.U32(h); w.Bool(Plugin.Enabled.Value);
             Net.ToHost(w);
         }
 
@@ -430,8 +430,8 @@ namespace LeMatrix
                     return false;
                 }
                 // Version and protocol must match the host exactly.
-                if (c.Version != "1.0.5" || c.Protocol != 1)
-                { why = "client " + id + " has LeMatrix " + c.Version + " (host 1.0.5)"; return false; }
+                if (c.Version != Plugin.Version || c.Protocol != Plugin.Protocol)
+                { why = "client " + id + " has LeMatrix " + c.Version + " (host " + Plugin.Version + ")"; return false; }
                 if (!c.Enabled) { why = "LeMatrix is disabled on client " + id; return false; }
                 // Tile count and fingerprint must both match the host's, or the same tile index
                 // could mean different rooms.
@@ -1072,9 +1072,9 @@ namespace LeMatrix
             // messages from client 0, the host.
             if (Net.IsHost)
             {
-                if (sender != 0) HostReceive(sender, op, r);
+                if (sender != NetworkManager.ServerClientId) HostReceive(sender, op, r);
             }
-            else if (sender == 0) ClientReceive(op, r);
+            else if (sender == NetworkManager.ServerClientId) ClientReceive(op, r);
         }
 
         private static Rec Find(int id)
@@ -1512,7 +1512,7 @@ namespace LeMatrix
         internal static string[] Status()
         {
             List<string> l = new List<string>();
-            l.Add("LeMatrix 1.0.5, mode " + Plugin.Mode.Value + (Plugin.Enabled.Value ? "" : " (disabled)")
+            l.Add("LeMatrix " + Plugin.Version + ", mode " + Plugin.Mode.Value + (Plugin.Enabled.Value ? "" : " (disabled)")
                   + (Net.IsHost ? "" : ", not the host"));
             if (View == null) { l.Add("No interior loaded."); return l.ToArray(); }
             l.Add("Interior: " + View.Interior + " (flow " + View.FlowName + "), " + View.Tiles.Count + " tiles.");

@@ -45,7 +45,7 @@ internal static class RoomView
         private const float RefreshInterval = 0.1f;
         private const float StatusInterval = 0.5f;
         private const float CandidatesWaitSeconds = 3f;
-        private const double RestoredMarkSeconds = 10d;
+        private const double RestoredMarkSeconds = RoomMarks.FadeSeconds;
         internal static readonly List<Entry> Entries = new List<Entry>(16);
         internal static readonly List<Entry> Cands = new List<Entry>(64);
         private static readonly Dictionary<int, Entry> ById = new Dictionary<int, Entry>();
@@ -55,7 +55,7 @@ internal static class RoomView
         /// call, so its contents hold only until the next call. At 96 points a box, 400 boxes make
         /// at most 38,400 vertices, under the 65,535 a mesh with default 16-bit indices can hold.
         /// </summary>
-        private static readonly V3[] Buf = new V3[Math.Max(96, 20)];
+        private static readonly V3[] Buf = new V3[Math.Max(RoomMarks.WireVerts, RoomMarks.RadarVerts)];
         /// <summary>
         /// Each quad adds 4 vertices, 4 colours and 6 indices (two triangles), hence the *4 and *6.
         /// These are starting capacities, not limits.

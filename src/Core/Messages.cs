@@ -54,8 +54,8 @@ namespace LeMatrix.Core
             var m = new PrepareMsg();
             m.SwapId = r.I32(); m.DayKey = r.I32(); m.Tile = r.I32(); m.OrigPrefab = r.Str();
             byte mode = r.U8();
-            // The bound matches the highest SwapMode value, so adding a mode means raising it.
-            if (mode > 2) throw new System.FormatException("LeMatrix bad mode " + mode);
+            // SealOnly is the highest SwapMode value, so a mode added after it must become the bound.
+            if (mode > (byte)SwapMode.SealOnly) throw new System.FormatException("LeMatrix bad mode " + mode);
             m.Mode = (SwapMode)mode;
             m.SetIndex = r.I32(); m.WeightIndex = r.I32(); m.Prefab = r.Str();
             m.Px = r.F32(); m.Py = r.F32(); m.Pz = r.F32(); m.Yaw = r.F32(); m.Seed = r.I32();
