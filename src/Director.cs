@@ -224,7 +224,7 @@ namespace LeMatrix
 
             // At most one queued commit or restore runs per frame. Several rooms of one event are
             // therefore applied on successive frames.
-            if (Applies.Count > 0) { Action a0 = Applies.Dequeue(); Safe.Run("apply", a0); }
+            if (Applies.Count > 0) Safe.Run("apply", Applies.Dequeue());
         }
 
         internal static void LateUpdate() { NavUpdater.Tick(); }

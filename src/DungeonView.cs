@@ -125,7 +125,8 @@ internal sealed class DungeonView
                 shellRotation.x, shellRotation.y, shellRotation.z, shellRotation.w,
                 out double rx, out double ry, out double rz, out double rw);
             // A tilted tile still stores its yaw, but only flat tiles use it for their hull.
-            TileTilted[i] = !Tilt.YawOnly(rx, ry, rz, rw, 0.5, out double yaw);            TileYaw[i] = yaw;
+            TileTilted[i] = !Tilt.YawOnly(rx, ry, rz, rw, 0.5, out double yaw);
+            TileYaw[i] = yaw;
             TilePos[i] = Root.ToLocal(Conv.V(tt.position));       // local to the ROOT, which is what the hulls are in
             // A direct child's local scale is already relative to the root. Deeper tiles fall back
             // to world scale.
@@ -362,8 +363,7 @@ internal sealed class DungeonView
         var allow = ListParse.Names(Plugin.InteriorAllow.Value);
         var deny = ListParse.Names(Plugin.InteriorDeny.Value);
         if (deny.Contains(Interior) || deny.Contains(FlowName)) { why = "interior '" + Interior + "' is in Deny"; return false; }
-        // The comparison is always true: this sets why to null and returns true.
-        if (allow.Contains("*") || allow.Contains(Interior) || allow.Contains(FlowName)) return (why = null!) == null;
+        if (allow.Contains("*") || allow.Contains(Interior) || allow.Contains(FlowName)) { why = null!; return true; }
         why = "interior '" + Interior + "' (flow " + FlowName + ") isn't in Allow";
         return false;
     }

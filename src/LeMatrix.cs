@@ -129,8 +129,7 @@ namespace LeMatrix
             using var w = new Unity.Netcode.FastBufferWriter(bytes.Length + 8, Unity.Collections.Allocator.Temp, 64 + bytes.Length);
             // Written as the length first, then the bytes, which is the order Receive reads them
             // in.
-            int n = bytes.Length;
-            w.WriteValueSafe(n);
+            w.WriteValueSafe(bytes.Length);
             w.WriteBytesSafe(bytes, bytes.Length);
             m.CustomMessagingManager.SendNamedMessage(Channel, client, w);
         }
@@ -161,10 +160,10 @@ namespace LeMatrix
         }
 
         /// Clients (not host) on this server. Empty when solo.
-        internal static System.Collections.Generic.List<ulong> RemoteClients()
+        internal static List<ulong> RemoteClients()
         {
             // A new list is built on each call. It is empty when this side is not the server.
-            var l = new System.Collections.Generic.List<ulong>();
+            var l = new List<ulong>();
             var m = Unity.Netcode.NetworkManager.Singleton;
             if (m == null || !m.IsServer) return l;
             foreach (var c in m.ConnectedClientsIds) if (c != Unity.Netcode.NetworkManager.ServerClientId) l.Add(c);
@@ -239,8 +238,8 @@ namespace LeMatrix
         internal const string OldExitWeights = "0,8,5,3,2,1,1";
         internal const string NewExitWeights = "0,20,8,3,1,0,0";
         /// Modded components a config may additionally allow (kept in sync by RebuildAllowedComponents).
-        internal static readonly System.Collections.Generic.HashSet<string> AllowedComponentNames =
-            new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
+        internal static readonly HashSet<string> AllowedComponentNames =
+            new HashSet<string>(StringComparer.Ordinal);
         // Full type names. 1.0.4 extends the old default to the reviewed list of local-only
         // components (see the AllowedComponents description).
         internal const string OldAllowedComponents = "JLL.Components.JModConfigGrabber";
@@ -287,7 +286,7 @@ namespace LeMatrix
             // A null value counts as empty. Both commas and semicolons separate entries, and
             // duplicates collapse in the set.
             foreach (var p in (AllowedComponents.Value ?? "").Split(new[] { ',', ';' },
-                System.StringSplitOptions.RemoveEmptyEntries))
+                StringSplitOptions.RemoveEmptyEntries))
             {
                 var t = p.Trim();
                 if (t.Length > 0) AllowedComponentNames.Add(t);

@@ -83,7 +83,7 @@ namespace LeMatrix
         }
 
         // Every camera inside the given box that renders to a texture, except the radar camera.
-        static void AddCameras(List<Vector3> eyes, LeMatrix.Core.Box overall)
+        static void AddCameras(List<Vector3> eyes, Core.Box overall)
         {
             var start = StartOfRound.Instance;
             var radar = start != null && start.mapScreen != null ? start.mapScreen.mapCamera : null;
@@ -121,7 +121,7 @@ namespace LeMatrix
             var list = new List<int> { tile };
             for (int i = 0; i < v.Bounds.Length; i++) {
                 // Overlaps are tested with a 0.3 tolerance.
-                if (i != tile && LeMatrix.Core.Box.Overlapping(v.Bounds[i], room, 0.3)) list.Add(i);
+                if (i != tile && Core.Box.Overlapping(v.Bounds[i], room, 0.3)) list.Add(i);
             }
             return list;
         }

@@ -37,7 +37,7 @@ namespace LeMatrix.Core
         /// </summary>
         public const int WireVerts = 12 * 2 * 4, RadarVerts = 5 * 4;
 
-        private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+        private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         // 12-edge cuboid: bit0 = X, bit1 = Y, bit2 = Z. Four parallel edges per axis.
         private static readonly int[] EdgeA = { 0, 2, 4, 6, 0, 1, 4, 5, 0, 1, 2, 3 };
         /// <summary>
