@@ -340,13 +340,13 @@ internal sealed class DungeonView
     {
         try
         {
-            Type? tDm = QuietTypes.Find("LethalLevelLoader.DungeonManager");
-            var pCur = tDm != null ? AccessTools.Property(tDm, "CurrentExtendedDungeonFlow") : null;
-            object? cur = pCur != null ? pCur.GetValue(null, null) : null;
+            Type? managerType = QuietTypes.Find("LethalLevelLoader.DungeonManager");
+            var currentProperty = managerType != null ? AccessTools.Property(managerType, "CurrentExtendedDungeonFlow") : null;
+            object? cur = currentProperty != null ? currentProperty.GetValue(null, null) : null;
             if (cur != null)
             {
-                var pName = AccessTools.Property(cur.GetType(), "DungeonName");
-                string? n = pName != null ? pName.GetValue(cur, null) as string : null;
+                var nameProperty = AccessTools.Property(cur.GetType(), "DungeonName");
+                string? n = nameProperty != null ? nameProperty.GetValue(cur, null) as string : null;
                 if (!string.IsNullOrEmpty(n)) return n;
             }
         }
